@@ -613,6 +613,13 @@ namespace ZCLCamDotNet
     {
         protected unsafe void* m_hTbl;
 
+        public unsafe ZCLCOMV()
+        {
+            void* Tbl = null;
+            Module1.ZCLCAM_CreateConvHandle(&Tbl, null, null);
+            this.m_hTbl = Tbl;
+        }
+
         private unsafe void CloseConv()
         {
             Module1.ZCLCAM_CloseConvHandle(this.m_hTbl);
