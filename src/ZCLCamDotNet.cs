@@ -622,7 +622,13 @@ namespace ZCLCamDotNet
 
         private unsafe void CloseConv()
         {
-            Module1.ZCLCAM_CloseConvHandle(this.m_hTbl);
+            void* Tbl = this.m_hTbl;
+            if (Tbl != null)
+            {
+                // Clearing the handle makes a later close skip the native call, as CloseCamera does.
+                Module1.ZCLCAM_CloseConvHandle(Tbl);
+                this.m_hTbl = null;
+            }
         }
 
         /// <summary>

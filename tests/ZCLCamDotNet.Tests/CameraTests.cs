@@ -124,6 +124,7 @@ namespace ZCLCamDotNet.Tests
                 Assert.Equal(new byte[] { 200, 60, 9, 200, 60, 9, 200, 60, 9, 200, 60, 9 }, new Span<byte>(Bgr, 12).ToArray());
                 Image.Width = 1;
                 Assert.False(Conv.ConvExec((IntPtr)(&Image), (IntPtr)Bgr));
+                Conv.Dispose();
             }
         }
 
