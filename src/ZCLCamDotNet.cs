@@ -436,7 +436,7 @@ namespace ZCLCamDotNet
 
         public delegate void ImageFunc(ZCLCAM h_Camera, IntPtr pBuf, UInt32 Length, UInt32 Width, UInt32 Height, ZCLCAM_IMAGEDATAINFO Info, IntPtr Context);
 
-        public delegate void SystemFunc(STATUS_SYSTEMCODE Statsu, IntPtr Context);
+        public delegate void SystemFunc(STATUS_SYSTEMCODE Status, IntPtr Context);
     }
 
     public partial class ZCLCAM_WATCH : ZCLCAM
