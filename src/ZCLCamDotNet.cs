@@ -370,9 +370,9 @@ namespace ZCLCamDotNet
         /// <summary>
         /// Only the value 10106 reaches the library, and any other value is ignored without error.
         /// </summary>
-        public static void SetStructVersion(int p)
+        public static void SetStructVersion(int Version)
         {
-            if (p == 10106)
+            if (Version == 10106)
             {
                 Module1.ZCLCAM_SetStructVersion(10106U);
             }
@@ -412,11 +412,11 @@ namespace ZCLCamDotNet
         }
 
         [HandleProcessCorruptedStateExceptions]
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool p)
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool Disposing)
         {
             // Both branches close the camera, so disposal with either flag releases the same
             // resources.
-            if (p != false)
+            if (Disposing)
             {
                 this.CloseCamera();
             }
@@ -538,11 +538,11 @@ namespace ZCLCamDotNet
         }
 
         [HandleProcessCorruptedStateExceptions]
-        protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool p)
+        protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool Disposing)
         {
             // Forwards the flag unchanged, so the base CloseCamera does the actual release for
             // this camera.
-            if (p != false)
+            if (Disposing)
             {
                 base.Dispose(true);
             }
@@ -568,9 +568,9 @@ namespace ZCLCamDotNet
         }
 
         [HandleProcessCorruptedStateExceptions]
-        protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool p)
+        protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool Disposing)
         {
-            if (p != false)
+            if (Disposing)
             {
                 base.Dispose(true);
             }
@@ -596,9 +596,9 @@ namespace ZCLCamDotNet
         }
 
         [HandleProcessCorruptedStateExceptions]
-        protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool p)
+        protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool Disposing)
         {
-            if (p != false)
+            if (Disposing)
             {
                 base.Dispose(true);
             }
@@ -655,9 +655,9 @@ namespace ZCLCamDotNet
         /// With false nothing is released, so the conversion handle is closed only through
         /// Dispose().
         /// </summary>
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool p)
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool Disposing)
         {
-            if (p != false)
+            if (Disposing)
             {
                 this.CloseConv();
             }
