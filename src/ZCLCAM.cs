@@ -68,7 +68,7 @@ namespace ZCLCamDotNet
         {
             void* Handle = null;
             Int32 Opened;
-            if (this.m_Watch_Flag != false)
+            if (this.m_Watch_Flag)
             {
                 Opened = Module1.ZCLCAM_WatchOpen(UID, &Handle);
             }

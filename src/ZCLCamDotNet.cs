@@ -51,7 +51,7 @@ namespace ZCLCamDotNet
             {
                 // The flag fixed at construction picks the matching close call. A watch-mode
                 // handle goes through WatchClose and any other through Close.
-                if (this.m_Watch_Flag != false)
+                if (this.m_Watch_Flag)
                 {
                     Module1.ZCLCAM_WatchClose(Handle);
                 }
@@ -88,11 +88,11 @@ namespace ZCLCamDotNet
             Boolean Result;
             if (Module1.ZCLCAM_ResourceAlloc(Handle) == 0)
             {
-                Result = 0 != 0;
+                Result = false;
             }
             else
             {
-                Result = 1 != 0;
+                Result = true;
             }
             Boolean Success = Result;
             return Success;
@@ -109,11 +109,11 @@ namespace ZCLCamDotNet
             Boolean Result;
             if (Module1.ZCLCAM_ResourceRelease(Handle) == 0)
             {
-                Result = 0 != 0;
+                Result = false;
             }
             else
             {
-                Result = 1 != 0;
+                Result = true;
             }
             Boolean Success = Result;
             return Success;
@@ -130,11 +130,11 @@ namespace ZCLCamDotNet
             Boolean Result;
             if (Module1.ZCLCAM_ImageStart(Handle) == 0)
             {
-                Result = 0 != 0;
+                Result = false;
             }
             else
             {
-                Result = 1 != 0;
+                Result = true;
             }
             Boolean Success = Result;
             return Success;
@@ -151,11 +151,11 @@ namespace ZCLCamDotNet
             Boolean Result;
             if (Module1.ZCLCAM_ImageStop(Handle) == 0)
             {
-                Result = 0 != 0;
+                Result = false;
             }
             else
             {
-                Result = 1 != 0;
+                Result = true;
             }
             Boolean Success = Result;
             return Success;
@@ -172,11 +172,11 @@ namespace ZCLCamDotNet
             Boolean Result;
             if (Module1.ZCLCAM_ImageFreeAll(Handle) == 0)
             {
-                Result = 0 != 0;
+                Result = false;
             }
             else
             {
-                Result = 1 != 0;
+                Result = true;
             }
             Boolean Success = Result;
             return Success;
@@ -194,11 +194,11 @@ namespace ZCLCamDotNet
             // point to a valid image structure.
             if (Module1.ZCLCAM_ImageFree(this.m_hCamera, (global::ZCLCAM_IMAGE*)((void*)Image)) == 0)
             {
-                Result = 0 != 0;
+                Result = false;
             }
             else
             {
-                Result = 1 != 0;
+                Result = true;
             }
             Boolean Success = Result;
             return Success;
@@ -214,11 +214,11 @@ namespace ZCLCamDotNet
             Boolean Result;
             if (Module1.ZCLCAM_ImageReq(this.m_hCamera, (global::ZCLCAM_IMAGE*)((void*)Image)) == 0)
             {
-                Result = 0 != 0;
+                Result = false;
             }
             else
             {
-                Result = 1 != 0;
+                Result = true;
             }
             Boolean Success = Result;
             return Success;
@@ -235,11 +235,11 @@ namespace ZCLCamDotNet
             // Timeout is passed through unchanged, and the fourth argument is always null here.
             if (Module1.ZCLCAM_ImageComplete(this.m_hCamera, (global::ZCLCAM_IMAGE*)((void*)Image), Timeout, null) == 0)
             {
-                Result = 0 != 0;
+                Result = false;
             }
             else
             {
-                Result = 1 != 0;
+                Result = true;
             }
             Boolean Success = Result;
             return Success;
@@ -256,11 +256,11 @@ namespace ZCLCamDotNet
             Boolean Result;
             if (Module1.ZCLCAM_ImageReqAbortAll(Handle) == 0)
             {
-                Result = 0 != 0;
+                Result = false;
             }
             else
             {
-                Result = 1 != 0;
+                Result = true;
             }
             Boolean Success = Result;
             return Success;
@@ -277,11 +277,11 @@ namespace ZCLCamDotNet
             // Hd is passed as a raw pointer, so IntPtr.Zero arrives as null.
             if (Module1.ZCLCAM_VSyncComplete(this.m_hCamera, Hd.ToPointer(), TimeOut) == 0)
             {
-                Result = 0 != 0;
+                Result = false;
             }
             else
             {
-                Result = 1 != 0;
+                Result = true;
             }
             Boolean Success = Result;
             return Success;
@@ -298,11 +298,11 @@ namespace ZCLCamDotNet
             Boolean Result;
             if (Module1.ZCLCAM_SetImageCallBack(Handle, null, null, 0U, 0) == 0)
             {
-                Result = 0 != 0;
+                Result = false;
             }
             else
             {
-                Result = 1 != 0;
+                Result = true;
             }
             Boolean Success = Result;
             return Success;
@@ -319,11 +319,11 @@ namespace ZCLCamDotNet
             Boolean Result;
             if (Module1.ZCLCAM_TestStream(Handle) == 0)
             {
-                Result = 0 != 0;
+                Result = false;
             }
             else
             {
-                Result = 1 != 0;
+                Result = true;
             }
             Boolean Success = Result;
             return Success;
@@ -341,11 +341,11 @@ namespace ZCLCamDotNet
             // The library takes the recovery flag as an integer, 1 for true and 0 for false.
             if (Module1.ZCLCAM_ResourceAllocGigE(Handle, null, Recover ? 1 : 0) == 0)
             {
-                Result = 0 != 0;
+                Result = false;
             }
             else
             {
-                Result = 1 != 0;
+                Result = true;
             }
             Boolean Success = Result;
             return Success;
@@ -357,11 +357,11 @@ namespace ZCLCamDotNet
             Boolean Result;
             if (Module1.ZCLCAM_SetCmdTimeOut(this.m_hCamera, TimeOut) == 0)
             {
-                Result = 0 != 0;
+                Result = false;
             }
             else
             {
-                Result = 1 != 0;
+                Result = true;
             }
             Boolean Success = Result;
             return Success;
@@ -396,11 +396,11 @@ namespace ZCLCamDotNet
             Boolean Result;
             if (Module1.ZCLCAM_Reset() == 0)
             {
-                Result = 0 != 0;
+                Result = false;
             }
             else
             {
-                Result = 1 != 0;
+                Result = true;
             }
             Boolean Success = Result;
             return Success;
@@ -464,11 +464,11 @@ namespace ZCLCamDotNet
             Boolean Result;
             if (Module1.ZCLCAM_WatchAlloc(Handle) == 0)
             {
-                Result = 0 != 0;
+                Result = false;
             }
             else
             {
-                Result = 1 != 0;
+                Result = true;
             }
             Boolean Success = Result;
             return Success;
@@ -485,11 +485,11 @@ namespace ZCLCamDotNet
             Boolean Result;
             if (Module1.ZCLCAM_WatchRelease(Handle) == 0)
             {
-                Result = 0 != 0;
+                Result = false;
             }
             else
             {
-                Result = 1 != 0;
+                Result = true;
             }
             Boolean Success = Result;
             return Success;
@@ -506,11 +506,11 @@ namespace ZCLCamDotNet
             Boolean Result;
             if (Module1.ZCLCAM_WatchStart(Handle) == 0)
             {
-                Result = 0 != 0;
+                Result = false;
             }
             else
             {
-                Result = 1 != 0;
+                Result = true;
             }
             Boolean Success = Result;
             return Success;
@@ -527,11 +527,11 @@ namespace ZCLCamDotNet
             Boolean Result;
             if (Module1.ZCLCAM_WatchStop(Handle) == 0)
             {
-                Result = 0 != 0;
+                Result = false;
             }
             else
             {
-                Result = 1 != 0;
+                Result = true;
             }
             Boolean Success = Result;
             return Success;
@@ -641,11 +641,11 @@ namespace ZCLCamDotNet
             Boolean Result;
             if (Module1.ZCLCAM_ColorConvExec(this.m_hTbl, (global::ZCLCAM_IMAGE*)((void*)Image), (byte*)((void*)OutBuf)) == 0)
             {
-                Result = 0 != 0;
+                Result = false;
             }
             else
             {
-                Result = 1 != 0;
+                Result = true;
             }
             Boolean Success = Result;
             return Success;
