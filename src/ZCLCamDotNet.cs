@@ -192,7 +192,7 @@ namespace ZCLCamDotNet
             Boolean Result;
             // The IntPtr is reinterpreted as a ZCLCAM_IMAGE pointer without any check, so it must
             // point to a valid image structure.
-            if (Module1.ZCLCAM_ImageFree(this.m_hCamera, (global::ZCLCAM_IMAGE*)((void*)Image)) == 0)
+            if (Module1.ZCLCAM_ImageFree(this.m_hCamera, (ZCLCAM_IMAGE*)Image) == 0)
             {
                 Result = false;
             }
@@ -212,7 +212,7 @@ namespace ZCLCamDotNet
                 return false;
             }
             Boolean Result;
-            if (Module1.ZCLCAM_ImageReq(this.m_hCamera, (global::ZCLCAM_IMAGE*)((void*)Image)) == 0)
+            if (Module1.ZCLCAM_ImageReq(this.m_hCamera, (ZCLCAM_IMAGE*)Image) == 0)
             {
                 Result = false;
             }
@@ -233,7 +233,7 @@ namespace ZCLCamDotNet
             }
             Boolean Result;
             // Timeout is passed through unchanged, and the fourth argument is always null here.
-            if (Module1.ZCLCAM_ImageComplete(this.m_hCamera, (global::ZCLCAM_IMAGE*)((void*)Image), Timeout, null) == 0)
+            if (Module1.ZCLCAM_ImageComplete(this.m_hCamera, (ZCLCAM_IMAGE*)Image, Timeout, null) == 0)
             {
                 Result = false;
             }
@@ -639,7 +639,7 @@ namespace ZCLCamDotNet
         public unsafe bool ConvExec(IntPtr Image, IntPtr OutBuf)
         {
             Boolean Result;
-            if (Module1.ZCLCAM_ColorConvExec(this.m_hTbl, (global::ZCLCAM_IMAGE*)((void*)Image), (byte*)((void*)OutBuf)) == 0)
+            if (Module1.ZCLCAM_ColorConvExec(this.m_hTbl, (ZCLCAM_IMAGE*)Image, (byte*)OutBuf) == 0)
             {
                 Result = false;
             }
