@@ -34,8 +34,7 @@ namespace ZCLCamDotNet
             m_CameraType = new global::ZCLCAM_CAMERATYPE();
             // A normal GCHandle roots this object until the handle is freed, so the instance
             // cannot be collected while it exists. CloseCamera is the only place that frees it.
-            GCHandle Ch = GCHandle.Alloc(this);
-            m_ParamCB = Ch;
+            this.m_ParamCB = GCHandle.Alloc(this);
             this.m_Watch_Flag = Watch_Flag;
         }
 
